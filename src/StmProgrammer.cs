@@ -74,14 +74,17 @@ namespace TorteDex.Equipment.Programmer
             };
 
             // Run it!
-            Process proc = Process.Start(psi);
-
-            // Wait for process to finish
-            while (!proc.HasExited)
+            using (Process proc = Process.Start(psi))
             {
-                // The caller's thread is held, checking every 100 ms, for as long as the tool
-                // runs.
-                Thread.Sleep(100);
+                // Wait for process to finish
+                while (!proc.HasExited)
+                {
+                    // The caller's thread is held, checking every 100 ms, for as long as the tool
+                    // runs.
+                    Thread.Sleep(100);
+                }
+
+                ThrowIfFailed(proc);
             }
         }
 
@@ -116,12 +119,25 @@ namespace TorteDex.Equipment.Programmer
             };
 
             // Run it!
-            Process proc = Process.Start(psi);
-            
-            // Wait for process to finish
-            while (!proc.HasExited)
+            using (Process proc = Process.Start(psi))
             {
-                Thread.Sleep(100);
+                // Wait for process to finish
+                while (!proc.HasExited)
+                {
+                    Thread.Sleep(100);
+                }
+
+                ThrowIfFailed(proc);
+            }
+        }
+
+        // The tool reports a failed protection change, erase, download or verify only through
+        // its exit code
+        private static void ThrowIfFailed(Process proc)
+        {
+            if (proc.ExitCode != 0)
+            {
+                throw new InvalidOperationException(string.Format("The flash loader failed with exit code {0}.", proc.ExitCode));
             }
         }
 

@@ -19,6 +19,7 @@ namespace TorteDex.Equipment.Programmer.Tests
         public StmProgrammerTests()
         {
             File.Delete(_logPath);
+            Environment.SetEnvironmentVariable("STMFLASHLOADER_EXIT_CODE", null);
         }
 
         [Fact]
@@ -43,6 +44,16 @@ namespace TorteDex.Equipment.Programmer.Tests
             new StmProgrammer("COM12", McuMemoryMap.Stm32MedDensity128K).Program("my fw.hex", null);
 
             Assert.Equal("[-c] [--pn] [12] [--br] [115200] [--to] [20000] [-i] [STM32_Med-density_128K] [-p] [--drp] [--dwp] [-e] [--all] [-d] [--fn] [my fw.hex] [--v]", LoggedRun());
+        }
+
+        [Fact]
+        public void FailedFlashLoaderRunIsReportedByBothJobs()
+        {
+            var programmer = new StmProgrammer("COM7", McuMemoryMap.Stm32MedDensity64K);
+            Environment.SetEnvironmentVariable("STMFLASHLOADER_EXIT_CODE", "1");
+
+            Assert.Throws<InvalidOperationException>(() => programmer.DisableReadProtection());
+            Assert.Throws<InvalidOperationException>(() => programmer.Program("fw.hex", null));
         }
 
         [Theory]
